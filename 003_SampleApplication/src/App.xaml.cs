@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace SampleApplication {
+    public partial class App : Application {
+    }
+}
