@@ -122,19 +122,14 @@ unsigned int MsiEnumRelatedProducts(const char *upgradeCode, unsigned int reserv
     if (!is_guid(upgradeCode) || reserved != 0)
         return ERROR_INVALID_PARAMETER;
 
+    /* Products are counted in the folder's listing order, which stays the same while it is
+     * unchanged. */
     gchar *folder = products_folder();
-    GPtrArray *names = g_ptr_array_new_with_free_func(g_free);
     GDir *dir = g_dir_open(folder, 0, NULL);
-    for (const char *name; dir && (name = g_dir_read_name(dir));)
-        g_ptr_array_add(names, g_strdup(name));
-    if (dir)
-        g_dir_close(dir);
-    g_ptr_array_sort(names, (GCompareFunc)g_strcmp0);
-
     unsigned int result = ERROR_NO_MORE_ITEMS;
-    for (guint i = 0; i < names->len; i++)
+    for (const char *name; dir && (name = g_dir_read_name(dir));)
     {
-        gchar *path = g_build_filename(folder, names->pdata[i], NULL);
+        gchar *path = g_build_filename(folder, name, NULL);
         gchar *upgrade = NULL;
         gboolean related = g_file_get_contents(path, &upgrade, NULL, NULL)
             && g_ascii_strcasecmp(g_strstrip(upgrade), upgradeCode) == 0;
@@ -142,12 +137,13 @@ unsigned int MsiEnumRelatedProducts(const char *upgradeCode, unsigned int reserv
         g_free(upgrade);
         if (related && index-- == 0)
         {
-            g_strlcpy(productCode, names->pdata[i], 39);
+            g_strlcpy(productCode, name, 39);
             result = ERROR_SUCCESS;
             break;
         }
     }
-    g_ptr_array_free(names, TRUE);
+    if (dir)
+        g_dir_close(dir);
     g_free(folder);
     return result;
 }
