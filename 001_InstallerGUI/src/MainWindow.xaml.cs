@@ -51,7 +51,7 @@ namespace InstallerGUI
             Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
 
             //step 2 - Open the embedded setup package stream.
-            var stream = asm.GetManifestResourceStream("InstallerGUI.ApplicationSetup.msi");
+            using (var stream = asm.GetManifestResourceStream("InstallerGUI.ApplicationSetup.msi"))
             //step 3 - Create output stream
             using (var filestream = System.IO.File.Create(msiPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ApplicationSetup.msi")))
             {

@@ -103,7 +103,9 @@ namespace InstallManager.Msi
                     throw new Exception("Failed to run command. Error code = " + res);
             }
 
-            // Each fetch replaces the handle held in _record.
+            // Each fetch replaces the handle held in _record, so the previous one is closed first.
+            if (_record != IntPtr.Zero)
+                MsiDbInterop.MsiCloseHandle(_record);
             var status = MsiDbInterop.MsiViewFetch(_command.Handle, out _record);
             // Running out of rows ends the loop normally instead of throwing.
             if (status == 259) // ERROR_NO_MORE_ITEMS

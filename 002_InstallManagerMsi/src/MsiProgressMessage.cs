@@ -172,9 +172,8 @@ namespace InstallManager.Msi
         {
             get
             {
-                // Reads the same field as Direction, so a message with field 3 set to "1" reports
-                // both Backward and true.
-                switch (_field3)
+                // New state is read from field 4. "1" is true and "0" is false.
+                switch (_field4)
                 {
                     case "1":
                         return true;

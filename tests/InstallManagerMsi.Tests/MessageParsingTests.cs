@@ -16,16 +16,17 @@ namespace InstallManagerMsi.Tests
         }
 
         [Theory]
-        [InlineData("1: 0 2: 15 3: 0 4: 0 ", ProgressMessageType.Reset, 15, ProgressDirection.Forward)]
-        [InlineData("1: 1 2: 0 3: 1 ", ProgressMessageType.ActionInfo, 0, ProgressDirection.Backward)]
-        [InlineData("1: 2 2: 1 ", ProgressMessageType.ProgressReport, 1, null)]
-        public void ProgressMessage_ReadsItsKindAndValues(string text, ProgressMessageType type, int value, ProgressDirection? direction)
+        [InlineData("1: 0 2: 15 3: 0 4: 1 ", ProgressMessageType.Reset, 15, ProgressDirection.Forward, true)]
+        [InlineData("1: 1 2: 0 3: 1 ", ProgressMessageType.ActionInfo, 0, ProgressDirection.Backward, null)]
+        [InlineData("1: 2 2: 1 ", ProgressMessageType.ProgressReport, 1, null, null)]
+        public void ProgressMessage_ReadsItsKindAndValues(string text, ProgressMessageType type, int value, ProgressDirection? direction, bool? newState)
         {
             var message = new MsiProgressMessage(text);
 
             Assert.Equal(type, message.ProgressMessageType);
             Assert.Equal(value, message.Value);
             Assert.Equal(direction, message.Direction);
+            Assert.Equal(newState, message.NewState);
         }
 
         [Theory]
