@@ -54,8 +54,7 @@ namespace InstallManager.Msi
             // Callers pass zero-based columns, while MSI record fields are one-based, so column 0
             // reads field 1.
             ++column;
-            var ret = MsiDbInterop.MsiRecordGetInteger(_record, column);
-            return ret;
+            return MsiDbInterop.MsiRecordGetInteger(_record, column);
         }
 
         public string GetString(uint column)

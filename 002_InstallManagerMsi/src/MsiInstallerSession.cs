@@ -116,11 +116,11 @@ namespace InstallManager.Msi
         {
             string properties = "ADDLOCAL=ALL";
 
-            IntPtr Results = IntPtr.Zero;
+            IntPtr window = IntPtr.Zero;
             try
             {
                 // 1. Hide the user message
-                MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None, ref Results);
+                MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None, ref window);
 
                 // Pass the handler
                 handlerPassed = new MsiInstallUIHandler(OnExternalUI);
@@ -128,7 +128,7 @@ namespace InstallManager.Msi
                 // The delegate is stored in a field so it stays reachable while msi.dll holds the
                 // callback pointer; a delegate kept only in a local could be collected mid-install
                 // and the native callback would then call freed code.
-                handlerForReference = MsiInterop.MsiSetExternalUI(handlerPassed, MsiInstallLogMode.ExternalUI, IntPtr.Zero);
+                previousHandler = MsiInterop.MsiSetExternalUI(handlerPassed, MsiInstallLogMode.ExternalUI, IntPtr.Zero);
 
                 // 2. Install the msi
                 var result = MsiInterop.MsiInstallProduct(MsiFile, properties);
@@ -157,18 +157,18 @@ namespace InstallManager.Msi
         {
             string properties = "REMOVE=ALL";
 
-            IntPtr Results = IntPtr.Zero;
+            IntPtr window = IntPtr.Zero;
             try
             {
                 // Hide the user message
-                MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None, ref Results);
+                MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None, ref window);
 
                 // Pass the handler
                 handlerPassed = new MsiInstallUIHandler(OnExternalUI);
 
                 // Kept in a field for the same reason as in Install: the native side must not call
                 // a collected delegate.
-                handlerForReference = MsiInterop.MsiSetExternalUI(handlerPassed, MsiInstallLogMode.ExternalUI, IntPtr.Zero);
+                previousHandler = MsiInterop.MsiSetExternalUI(handlerPassed, MsiInstallLogMode.ExternalUI, IntPtr.Zero);
 
                 // Remove the msi
                 var result = MsiInterop.MsiInstallProduct(MsiFile, properties);
@@ -278,9 +278,9 @@ namespace InstallManager.Msi
             if (string.IsNullOrWhiteSpace(message)) return 0;
 
             // Detect the message type.
-            messageTypeFlag = (MsiInstallMessage)((uint)0xFF000000 & (uint)messageType);
+            messageTypeFlag = (MsiInstallMessage)(0xFF000000 & messageType);
             
-            // Is any event listener is attched with the OnInstallerMessage event,
+            // Is any event listener is attched with the OnMsiMessage event,
             
             // raise the event with type and messsage.
             if (this.OnMsiMessage != null)
@@ -585,9 +585,10 @@ namespace InstallManager.Msi
         #endregion
 
         /// <summary>
-        /// The value MsiSetExternalUI returns is held here and is not used elsewhere in the class.
+        /// The previous handler, which MsiSetExternalUI returns, is held here and is not used
+        /// elsewhere in the class.
         /// </summary>
-        MsiInstallUIHandler handlerForReference;
+        MsiInstallUIHandler previousHandler;
 
 
         /// <summary>
