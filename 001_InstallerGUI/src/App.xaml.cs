@@ -37,9 +37,9 @@ namespace InstallerGUI
                 {
                     using (var dllFile = Assembly.GetExecutingAssembly().GetManifestResourceStream(file))
                     {
-                        byte[] IData = new byte[dllFile.Length];
-                        dllFile.Read(IData, 0, IData.Length);
-                        return Assembly.Load(IData);
+                        byte[] assemblyData = new byte[dllFile.Length];
+                        dllFile.Read(assemblyData, 0, assemblyData.Length);
+                        return Assembly.Load(assemblyData);
                     }
                 }
             }

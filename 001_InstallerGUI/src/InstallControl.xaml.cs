@@ -40,10 +40,9 @@ namespace InstallerGUI
 
         internal void LogThis(string msg)
         {
-            string line = msg;
-            tbMessage.Text = line;
+            tbMessage.Text = msg;
             tbLog.AppendText(msg + Environment.NewLine);
-            Messages.Add(line);
+            Messages.Add(msg);
         }
 
         /// <summary>
@@ -91,7 +90,7 @@ namespace InstallerGUI
                     ProcessActionStartMessage(e.Message);
                     break;
                 case MsiInstallMessage.CommonData:
-                    Process_CommonData_Message(e.Message);
+                    ProcessCommonDataMessage(e.Message);
                     break;
                 case MsiInstallMessage.Progress:
                     ProcessProgressMessage(e.Message);
@@ -100,10 +99,10 @@ namespace InstallerGUI
             }
         }
 
-        void Process_CommonData_Message(string p)
+        void ProcessCommonDataMessage(string message)
         {
-            MsiCommonDataMessage cdm = MsiCommonDataMessage.Parse(p);
-            LogThis("Common Data --" + cdm.ToString());
+            MsiCommonDataMessage commonDataMessage = MsiCommonDataMessage.Parse(message);
+            LogThis("Common Data --" + commonDataMessage.ToString());
         }
 
         private void ProcessActionStartMessage(string message)
@@ -113,9 +112,9 @@ namespace InstallerGUI
 
         private void ProcessProgressMessage(string message)
         {
-            MsiProgressMessage msgM = new MsiProgressMessage(message);
+            MsiProgressMessage progressMessage = new MsiProgressMessage(message);
 
-            LogThis("Progress -----" + msgM.ToString());
+            LogThis("Progress -----" + progressMessage.ToString());
         }
     }
 }

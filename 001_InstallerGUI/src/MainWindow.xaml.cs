@@ -73,12 +73,12 @@ namespace InstallerGUI
         /// </summary>
         void msiInstallSession_OnInstallCompleted(object sender, InstallCompletedEventArgs e)
         {
-            this.Dispatcher.Invoke((Action)(() => { InstallControl.InstallFinished(); }));
+            this.Dispatcher.Invoke(() => { InstallControl.InstallFinished(); });
         }
 
         void msiInstallSession_OnMsiMessage(object sender, MsiMessageEventArgs e)
         {
-            this.Dispatcher.Invoke((Action)(() => { ProcessMsiMessage(e); }));
+            this.Dispatcher.Invoke(() => { ProcessMsiMessage(e); });
         }
 
         private void ProcessMsiMessage(MsiMessageEventArgs e)
@@ -92,22 +92,22 @@ namespace InstallerGUI
         /// </summary>
         private void PrepareUnInstall(string msiFile)
         {
-            msiInstallSession.OnMsiMessage += msiInstallSession_OnMsiMessage2;
-            msiInstallSession.OnInstallCompleted += msiInstallSession_OnInstallCompleted2;
-            msiInstallSession.OnInstallCompleted += msiInstallSession_OnInstallCompleted2;
+            msiInstallSession.OnMsiMessage += msiInstallSession_OnUninstallMsiMessage;
+            msiInstallSession.OnInstallCompleted += msiInstallSession_OnUninstallCompleted;
+            msiInstallSession.OnInstallCompleted += msiInstallSession_OnUninstallCompleted;
         }
 
-        void msiInstallSession_OnInstallCompleted2(object sender, InstallCompletedEventArgs e)
+        void msiInstallSession_OnUninstallCompleted(object sender, InstallCompletedEventArgs e)
         {
-            this.Dispatcher.Invoke((Action)(() => { UInstallControl.InstallFinished(); }));
+            this.Dispatcher.Invoke(() => { UInstallControl.InstallFinished(); });
         }
 
-        void msiInstallSession_OnMsiMessage2(object sender, MsiMessageEventArgs e)
+        void msiInstallSession_OnUninstallMsiMessage(object sender, MsiMessageEventArgs e)
         {
-            this.Dispatcher.Invoke((Action)(() => { ProcessMsiMessage2(e); }));
+            this.Dispatcher.Invoke(() => { ProcessUninstallMsiMessage(e); });
         }
 
-        private void ProcessMsiMessage2(MsiMessageEventArgs e)
+        private void ProcessUninstallMsiMessage(MsiMessageEventArgs e)
         {
             UInstallControl.OnInstallMessage(e);
         }
@@ -151,8 +151,7 @@ namespace InstallerGUI
         /// </summary>
         private void Wizard_PageChanged(object sender, RoutedEventArgs e)
         {
-            // Casting to object forces a reference comparison against the page instance.
-            if ((object)installWizard.CurrentPage == Page2)
+            if (installWizard.CurrentPage == Page2)
             {
                 if (!msiInstallSession.IsInstalled)
                 {
@@ -165,7 +164,7 @@ namespace InstallerGUI
 
         private void uninstallWizard_PageChanged(object sender, RoutedEventArgs e)
         {
-            if ((object)uninstallWizard.CurrentPage == UPage2)
+            if (uninstallWizard.CurrentPage == UPage2)
             {
                 if (msiInstallSession.IsInstalled)
                 {
